@@ -1,5 +1,6 @@
 // Does the host's part, as AMP would: creates the module, applies the settings given as Section.Field=value,
-// then calls a web method or a selection source by name for each line read, and prints its result as JSON.
+// starts the server, calls a web method or a selection source by name for each line read, and prints its result as JSON;
+// other lines go to the server console. At the end of input it stops the server.
 using ModuleShared;
 using srcdsModule;
 using System;
@@ -13,6 +14,7 @@ foreach (var setting in args)
     var pair = setting.Split('=', 2);
     module.Config.Set(pair[0], pair[1]);
 }
+module.App.Start();
 string line;
 while ((line = Console.ReadLine()) != null)
 {
@@ -27,6 +29,7 @@ while ((line = Console.ReadLine()) != null)
     else
         module.App.WriteLine(line);
 }
+module.App.Stop();
 
 class ConsoleLogger : ILogger
 {
