@@ -10,10 +10,7 @@ using System.Text.Json;
 
 var module = new ModuleMain(new ConsoleLogger(), new RunningTasksManager());
 foreach (var setting in args)
-{
-    var pair = setting.Split('=', 2);
-    module.Config.Set(pair[0], pair[1]);
-}
+    module.Config.Set(setting);
 module.App.Start();
 string line;
 while ((line = Console.ReadLine()) != null)

@@ -17,7 +17,7 @@ public class ModuleTests : IDisposable
     public ModuleTests()
     {
         module = new ModuleMain(log, null);
-        module.Config.Set("SRCDS.SteamCMDPath", root);
+        module.Config.Set("SRCDS.SteamCMDPath=" + root);
     }
 
     public void Dispose()
@@ -29,10 +29,7 @@ public class ModuleTests : IDisposable
     private void Start(params string[] settings)
     {
         foreach (var setting in settings)
-        {
-            var pair = setting.Split('=', 2);
-            module.Config.Set(pair[0], pair[1]);
-        }
+            module.Config.Set(setting);
         var installPath = Directory.CreateDirectory(Path.Combine(root, module.CurrentApp.ID.ToString(), module.CurrentApp.GameName)).Parent.FullName;
         File.Copy(Path.Combine(AppContext.BaseDirectory, "srcds_run"), Path.Combine(installPath, "srcds_run"), true);
         module.App.Start();
@@ -67,7 +64,7 @@ public class ModuleTests : IDisposable
         Assert.Equal(new[] { "Counter-Strike 1.6 Dedicated Server", "Counter-Strike: Global Offensive Dedicated Server", "Garry's Mod Dedicated Server",
             "Team Fortress 2 Dedicated Server" }, SRCDSConfig.GetServerList(module.Config, module.App));
         Assert.Equal(new[] { "cp_dustbowl", "ctf_2fort", "koth_ws", "pl_upward" }, SRCDSConfig.GetMapList(module.Config, module.App).OrderBy(m => m));
-        module.Config.Set("SRCDS.ServerType", "Counter-Strike 1.6 Dedicated Server");
+        module.Config.Set("SRCDS.ServerType=Counter-Strike 1.6 Dedicated Server");
         Assert.Equal(new[] { "de_dust2" }, SRCDSConfig.GetMapList(module.Config, module.App));
     }
 

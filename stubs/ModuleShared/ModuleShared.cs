@@ -1,5 +1,5 @@
 // Stand-in for AMP's module SDK (ModuleShared), which no registry serves: only what srcdsModule uses.
-// SettingStore.Set is the host's part of applying a setting, which the example and the tests call.
+// SettingStore.Set is the host's part of applying a setting (Section.Field=value), which the example and the tests call.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,16 +12,17 @@ namespace ModuleShared
     {
         public event Action<string> SettingModified;
 
-        public void Set(string name, string value)
+        public void Set(string setting)
         {
-            var names = name.Split('.');
+            var pair = setting.Split('=', 2);
+            var names = pair[0].Split('.');
             var section = GetType().GetField(names[0]).GetValue(this);
             var field = section.GetType().GetField(names[1]);
             var type = field.FieldType;
-            field.SetValue(section, type.IsEnum ? Enum.Parse(type, value)
-                : type == typeof(Dictionary<string, string>) ? value.Split(',').Select(p => p.Split('=', 2)).ToDictionary(p => p[0], p => p[1])
-                : Convert.ChangeType(value, type));
-            SettingModified?.Invoke(name);
+            field.SetValue(section, type.IsEnum ? Enum.Parse(type, pair[1])
+                : type == typeof(Dictionary<string, string>) ? pair[1].Split(',').Select(p => p.Split('=', 2)).ToDictionary(p => p[0], p => p[1])
+                : Convert.ChangeType(pair[1], type));
+            SettingModified?.Invoke(pair[0]);
         }
     }
 
