@@ -110,6 +110,12 @@ public class ModuleTests : IDisposable
         module.App.WriteLine("tv_stoprecord");
         module.App.Stop();
         Assert.True(File.Exists(Path.Combine(root, "match.dem")));
+        module.Config.Set("SourceTV.DemoCopyLocation=" + Path.Combine(root, "missing"));
+        module.App.Start();
+        module.Methods.RecordDemo("match");
+        module.App.WriteLine("tv_stoprecord");
+        module.App.Stop();
+        Assert.StartsWith("Could not copy demo: ", log.Lines.Last());
     }
 
     private class Logger : ILogger

@@ -100,7 +100,16 @@ namespace srcdsModule
                 Users.Add(new SimpleUser { Name = player.Groups[1].Value, SessionID = player.Groups[2].Value, Id = player.Groups[3].Value });
             var demo = Regex.Match(line, "Completed SourceTV demo \"(.*?)\"");
             if (demo.Success && config.SourceTV.AutoCopyDemos)
-                File.Copy(Path.Combine(InstallPath, GameFolder, demo.Groups[1].Value), Path.Combine(config.SourceTV.DemoCopyLocation, demo.Groups[1].Value), true);
+            {
+                try
+                {
+                    File.Copy(Path.Combine(InstallPath, GameFolder, demo.Groups[1].Value), Path.Combine(config.SourceTV.DemoCopyLocation, demo.Groups[1].Value), true);
+                }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                {
+                    log.Info($"Could not copy demo: {e.Message}");
+                }
+            }
         }
 
         public void Stop()
