@@ -175,44 +175,43 @@ namespace srcdsModule
 
         public static List<string> GetMapList(object context, IApplicationWrapper app)
         {
-            SRCDSConfig Conf = (SRCDSConfig)context;
+            SRCDSConfig config = (SRCDSConfig)context;
 
-            var steamCMDPath = System.IO.Path.Combine(Conf.SRCDS.SteamCMDPath, Conf.Module.steamcmd.CurrentApp.ID.ToString());
-            var raw = new List<string>();
-            Steamcmdhelper.AppInfo currApp = Conf.Module.CurrentApp;
+            var installPath = System.IO.Path.Combine(config.SRCDS.SteamCMDPath, config.Module.steamcmd.CurrentApp.ID.ToString());
+            var maps = new List<string>();
+            Steamcmdhelper.AppInfo currApp = config.Module.CurrentApp;
             if (string.IsNullOrEmpty(currApp?.GameName))
-                return raw;
-            var appName = currApp.ID == 90 ? currApp.ModName : currApp.GameName;
-            var path = System.IO.Path.Combine(steamCMDPath, appName, "maps");
+                return maps;
+            var gameFolder = currApp.ID == 90 ? currApp.ModName : currApp.GameName;
+            var path = System.IO.Path.Combine(installPath, gameFolder, "maps");
             if (System.IO.Directory.Exists(path))
-                raw = new System.IO.DirectoryInfo(path).GetFiles().Where(f => f.Extension.ToLower() == ".bsp" || f.Extension.ToLower() == ".bz2").Select(f => GetMapName(f.FullName)).ToList();
+                maps = new System.IO.DirectoryInfo(path).GetFiles().Where(f => f.Extension.ToLower() == ".bsp" || f.Extension.ToLower() == ".bz2").Select(f => GetMapName(f.FullName)).ToList();
 
             path = System.IO.Path.Combine(path, "graphs");
             if (System.IO.Directory.Exists(path))
             {
-                var nav = new System.IO.DirectoryInfo(path).GetFiles().Where(f => f.Extension.ToLower() == ".ain" || f.Extension.ToLower() == ".bz2")
-                    .Select(f => GetMapName(f.FullName)).Where(r => !raw.Contains(r)).ToList();
-                raw.AddRange(nav);
+                var graphMaps = new System.IO.DirectoryInfo(path).GetFiles().Where(f => f.Extension.ToLower() == ".ain" || f.Extension.ToLower() == ".bz2")
+                    .Select(f => GetMapName(f.FullName)).Where(r => !maps.Contains(r)).ToList();
+                maps.AddRange(graphMaps);
             }
 
-            path = System.IO.Path.Combine(steamCMDPath, "steamapps", "workshop", "content", currApp.ClientAppID.ToString());
+            path = System.IO.Path.Combine(installPath, "steamapps", "workshop", "content", currApp.ClientAppID.ToString());
             if (System.IO.Directory.Exists(path))
             {
-                var mapPath = new System.IO.DirectoryInfo(path).GetDirectories().SelectMany(d => d.GetFiles())
+                var workshopMaps = new System.IO.DirectoryInfo(path).GetDirectories().SelectMany(d => d.GetFiles())
                     .Where(f => f.Extension.ToLower() == ".bsp" || f.Extension.ToLower() == ".bz2")
                     .Select(f => GetMapName(f.FullName)).ToList();
-                raw.AddRange(mapPath);
+                maps.AddRange(workshopMaps);
             }
 
-            return raw;
+            return maps;
         }
 
         public static List<string> GetServerList(object context, IApplicationWrapper app)
         {
-            var raw = (context as SRCDSConfig).Module.steamcmd.AppData
+            return (context as SRCDSConfig).Module.steamcmd.AppData
                 .Where(ad => ad.Srcds)
-                .Select(ad => ad.Server).OrderBy(n => n);
-            return raw.ToList();
+                .Select(ad => ad.Server).OrderBy(n => n).ToList();
         }
     }
 }
