@@ -60,9 +60,9 @@ namespace srcdsModule
         public void MoveMapEntry(int Index, int NewIndex)
         {
             var mpCycle = app.GetMapCycle();
-            var obj = mpCycle[Index];
+            var map = mpCycle[Index];
             mpCycle.RemoveAt(Index);
-            mpCycle.Insert(NewIndex, obj);
+            mpCycle.Insert(NewIndex, map);
             app.SaveMapCycle(mpCycle);
         }
 
